@@ -35,7 +35,7 @@ namespace ImStillACheater
             InitializeConfig();
 
             // Apply all the patches in this mod.
-            Harmony.CreateAndPatchAll(Assembly.GetExecutingAssembly());
+            new Harmony(Guid).PatchAll(Assembly.GetExecutingAssembly());
         }
 
         // Maps config variables to the Config page in the Mod Manager.
