@@ -5,6 +5,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using UnityEngine;
 using ServerSync;
+using static CreatureLevelControl.CreatureLevelControl;
 
 namespace CreatureLevelControl;
 

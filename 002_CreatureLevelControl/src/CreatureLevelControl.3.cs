@@ -105,6 +105,8 @@ public partial class CreatureLevelControl : BaseUnityPlugin
 		Very_hard, 
 		[Localized(Difficulty.Insane)]
 		Insane,
+		[Localized(Difficulty.None)]
+		None,
 	}  
 
 	public enum LootSystem

@@ -121,7 +121,7 @@ public static class Utils
 			{
 				monsterSpawnPoint = character.transform.position;
 			}
-			creatureMode |= Heightmap.FindBiome(monsterSpawnPoint).biomeToCreatureMode();
+			creatureMode |= CreatureConfig.biomeToCreatureMode(Heightmap.FindBiome(monsterSpawnPoint));
 			creatureMode |= EnvMan.IsDay() ? CreatureConfig.CreatureMode.Day : CreatureConfig.CreatureMode.Night;
 			// Spawn points above 4500 count as dungeon.
 			if (monsterSpawnPoint.y > 4500f)
@@ -260,7 +260,7 @@ public static class Utils
 			configGetter) where T : struct where U : struct =>
 		ReadEnumWithWorldLevelAndStarsFromConfig(character, configGetter).TryGetValue(enumValue, out U value) ? value : null;
 
-	public static U? ReadValueFromEnumWithWorldLevelAndStarsFromConfig<T, U>(Character character, T enumValue,
+	public static U? ReadValueFromEnumWithWorldLevelAndStarsFromConfig<T, U>(this Character character, T enumValue,
 		Func<CreatureConfig, Dictionary<int, Dictionary<T, U[]>>>? configGetter) where T : struct where U : struct =>
 		ReadEnumWithWorldLevelAndStarsFromConfig(character, configGetter).TryGetValue(enumValue, out U value) ? value : null;
 
@@ -376,7 +376,7 @@ public static class Utils
 		return null;
 	}
 
-	public static T? ReadWithWorldLevelFromConfig<T>(Character character,
+	public static T? ReadWithWorldLevelFromConfig<T>(this Character character,
 		Func<CreatureConfig, SortedDictionary<CreatureConfig.CreatureFilter, Dictionary<int, T>>> configGetter) where T : class =>
 		CreatureModeChooser(character, ReadWithWorldLevelFromConfig, configGetter);
 
@@ -404,7 +404,7 @@ public static class Utils
 		Func<CreatureConfig, Dictionary<int, T?>>? configGetter) where T : struct =>
 		ReadWithWorldLevelFromConfig(ReadFromConfig(character, configGetter));
 
-	public static T? ReadWithWorldLevelFromConfig<T>(ItemDrop.ItemData item,
+	public static T? ReadWithWorldLevelFromConfig<T>(this ItemDrop.ItemData item,
 		Func<ItemConfig, Dictionary<int, T?>>? configGetter) where T : struct =>
 		ReadWithWorldLevelFromConfig(ReadFromConfig(item, configGetter));
 

@@ -1,0 +1,57 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using BepInEx.Bootstrap;
+using Example;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests;
+
+/// <summary>
+/// One game per test process, started as the example starts it: the plug-ins loaded, the main
+/// menu, then a world with its first spawn.
+/// </summary>
+public static class TestGame
+{
+	private static readonly Lazy<string> folder = new(() =>
+	{
+		string game = Directory.CreateTempSubdirectory().FullName;
+		GameHost.LoadPlugins(game);
+		GameHost.StartMainMenu();
+		GameHost.StartWorld();
+		return game;
+	});
+
+	public static string ConfigFolder => Path.Combine(folder.Value, "BepInEx", "config");
+	public static CreatureLevelControl.CreatureLevelControl Plugin => folder.Value != null ? Chainloader.ManagerObject.GetComponent<CreatureLevelControl.CreatureLevelControl>() : null!;
+
+	public static Character Spawn(string prefab, Vector3 position, int level = 1)
+	{
+		_ = folder.Value;
+		Character character = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponent<Character>();
+		character.GetBaseAI().m_spawnPoint = position;
+		character.SetLevel(level);
+		return character;
+	}
+
+	/// <summary>
+	/// Runs the example as its own process with the given standard input; returns what it printed.
+	/// </summary>
+	public static string RunExample(string gameFolder, string input)
+	{
+		ProcessStartInfo start = new("dotnet", $"\"{Path.Combine(AppContext.BaseDirectory, "Example.dll")}\" \"{gameFolder}\"")
+		{
+			RedirectStandardInput = true,
+			RedirectStandardOutput = true,
+		};
+		using Process process = Process.Start(start)!;
+		process.StandardInput.Write(input);
+		process.StandardInput.Close();
+		string output = process.StandardOutput.ReadToEnd();
+		process.WaitForExit();
+		return output.Replace("\r", "");
+	}
+}
