@@ -19,18 +19,22 @@ public static class TestGame
 	private static readonly Lazy<string> folder = new(() =>
 	{
 		string game = Directory.CreateTempSubdirectory().FullName;
+		Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+		File.WriteAllText(Path.Combine(game, "BepInEx", "config", "CreatureConfig.yml"), "boar:\n  health: 200\n");
+		File.WriteAllText(Path.Combine(game, "BepInEx", "config", "ItemConfig.yml"), "ore:\n  weight: 20\n");
 		GameHost.LoadPlugins(game);
 		GameHost.StartMainMenu();
 		GameHost.StartWorld();
 		return game;
 	});
 
+	public static void Start() => _ = folder.Value;
 	public static string ConfigFolder => Path.Combine(folder.Value, "BepInEx", "config");
 	public static CreatureLevelControl.CreatureLevelControl Plugin => folder.Value != null ? Chainloader.ManagerObject.GetComponent<CreatureLevelControl.CreatureLevelControl>() : null!;
 
 	public static Character Spawn(string prefab, Vector3 position, int level = 1)
 	{
-		_ = folder.Value;
+		Start();
 		Character character = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponent<Character>();
 		character.GetBaseAI().m_spawnPoint = position;
 		character.SetLevel(level);

@@ -314,7 +314,7 @@ public class ZNet : MonoBehaviour
 	public static ZNet instance;
 	public bool m_isServer = true;
 	public bool m_isDedicated;
-	public double m_netTime = 2040;
+	public double m_netTime = 900;
 	public readonly List<ZNetPeer> m_peers = new();
 
 	[MethodImpl(MethodImplOptions.NoInlining)]

@@ -9,7 +9,7 @@ using UnityEngine;
 public class ZoneSystem : MonoBehaviour
 {
 	public static ZoneSystem instance;
-	private readonly HashSet<string> m_globalKeys = new();
+	public readonly HashSet<string> m_globalKeys = new();
 	public readonly Dictionary<string, Vector3> m_locationIcons = new() { ["StartTemple"] = Vector3.zero };
 
 	private void Awake() => instance = this;
