@@ -51,12 +51,12 @@ public class YamlFileTests
 		waitForReload(() => false, 10);
 		Assert.Equal(new[] { 200f }, Plugin.PrefabConfig["$enemy_boar"].baseHealth[new CreatureConfig.CreatureFilter()][0]);
 
-		File.WriteAllText(Path.Combine(TestGame.ConfigFolder, "CreatureConfigExtra.yml"), "boar:\n  health: 50\n  size: 30\n");
-		File.WriteAllText(file, "boar:\n  health: 300\n");
-		waitForReload(() => Plugin.PrefabConfig["$enemy_boar"].sizeScalingFactor.Count > 0 && Plugin.PrefabConfig["$enemy_boar"].baseHealth[new CreatureConfig.CreatureFilter()][0][0] == 300f);
+		File.WriteAllText(Path.Combine(TestGame.ConfigFolder, "CreatureConfigExtra.yml"), "boar:\n  health: 50\n");
+		File.WriteAllText(file, "boar:\n  health: 300\n  size: 30\n");
+		waitForReload(() => Plugin.PrefabConfig["$enemy_boar"].sizeScalingFactor.Count > 0);
 		Assert.Equal(30f, Plugin.PrefabConfig["$enemy_boar"].sizeScalingFactor[new CreatureConfig.CreatureFilter()]);
-		Assert.Equal(new[] { 300f }, Plugin.PrefabConfig["$enemy_boar"].baseHealth[new CreatureConfig.CreatureFilter()][0]);
-		Assert.Equal("boar:\n  health: 300\n", File.ReadAllText(file));
+		Assert.Equal(new[] { 50f }, Plugin.PrefabConfig["$enemy_boar"].baseHealth[new CreatureConfig.CreatureFilter()][0]);
+		Assert.Equal("boar:\n  health: 300\n  size: 30\n", File.ReadAllText(file));
 
 		File.Delete(Path.Combine(TestGame.ConfigFolder, "CreatureConfigExtra.yml"));
 		File.WriteAllText(file, "boar:\n  health: 200\n");

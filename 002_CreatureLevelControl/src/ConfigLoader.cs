@@ -25,6 +25,7 @@ namespace CreatureLevelControl
 		public static bool SkipSavingOfValueChange;
 		
 		private static bool initialized;
+		private static readonly List<FileSystemWatcher> watchers = new();
 
 		/// <summary>
 		/// Called from both the startup menu and dedicated-server ZNet.Awake. The initialized flag
@@ -181,6 +182,8 @@ namespace CreatureLevelControl
 				// watcher's own thread.
 				Watcher.SynchronizingObject = ThreadingHelper.SynchronizingObject;
 				Watcher.EnableRaisingEvents = true;
+				// Kept referenced, since a collected watcher stops raising events.
+				watchers.Add(Watcher);
 			}
 		}
 
@@ -195,7 +198,7 @@ namespace CreatureLevelControl
 					continue;
 				}
 
-				List<string> files = CreatureLevelControl.configFilePaths.SelectMany(path => Directory.GetFiles(path, loader.FilePattern)).ToList();
+				List<string> files = CreatureLevelControl.configFilePaths.SelectMany(path => Directory.GetFiles(path, loader.FilePattern)).OrderBy(p => Path.GetFileName(p) != loader.FilePattern.Replace("*", "")).ThenBy(Path.GetFileName).ToList();
 				if (files.Count > 0)
 				{
 					Dictionary<string, string> fileContents = files.ToDictionary(p => p, File.ReadAllText);
