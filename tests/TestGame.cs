@@ -32,12 +32,14 @@ public static class TestGame
 	public static string ConfigFolder => Path.Combine(folder.Value, "BepInEx", "config");
 	public static CreatureLevelControl.CreatureLevelControl Plugin => folder.Value != null ? Chainloader.ManagerObject.GetComponent<CreatureLevelControl.CreatureLevelControl>() : null!;
 
+	// Spawns as the game does: the creature's ZDO, with its level, is made first.
 	public static Character Spawn(string prefab, Vector3 position, int level = 1)
 	{
 		Start();
-		Character character = UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), position, Quaternion.identity).GetComponent<Character>();
+		ZDO zdo = ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
+		zdo.Set("level", level);
+		Character character = ZNetScene.instance.CreateObject(zdo).GetComponent<Character>();
 		character.GetBaseAI().m_spawnPoint = position;
-		character.SetLevel(level);
 		return character;
 	}
 
