@@ -10,7 +10,8 @@ public partial class CreatureLevelControl
 {
 	/// <summary>
 	/// The enemy HUD's indicators: stars beyond the two the game shows, the special effect (by
-	/// colour, text or both) and the infusion in the name.
+	/// colour, text or both), redrawn when a creature or the indicator settings change, and the
+	/// infusion in the name.
 	/// </summary>
 	[HarmonyPatch(typeof(EnemyHud), nameof(EnemyHud.UpdateHuds))]
 	public static class ShowStar
@@ -29,7 +30,15 @@ public partial class CreatureLevelControl
 			foreach (EnemyHud.HudData hud in __instance.m_huds.Values)
 			{
 				Character character = hud.m_character;
-				if (!character || (NeedsUpdate.TryGetValue(character, out EnemyHud.HudData drawn) && drawn == hud))
+				if (!character)
+				{
+					continue;
+				}
+
+				// The name follows its setting at every update.
+				CreatureInfusion infusion = API.GetInfusionCreature(character);
+				hud.m_name.text = (infusion != CreatureInfusion.None && creatureInfusionName.GetToggle() ? LocalizationWrapper.getTranslation(infusion.ToString()) + " " : "") + character.GetHoverName();
+				if (NeedsUpdate.TryGetValue(character, out EnemyHud.HudData drawn) && drawn == hud)
 				{
 					continue;
 				}
@@ -49,9 +58,6 @@ public partial class CreatureLevelControl
 				bool effectColor = visualExtraEffectIndicator.Value != VisualExtraEffectIndicator.Text;
 				indicator(hud, "cllc effect").text = effect != "" && effectText ? LocalizationWrapper.getTranslation(effect) : "";
 				hud.m_name.color = effect != "" && effectColor ? Color.yellow : Color.white;
-
-				CreatureInfusion infusion = API.GetInfusionCreature(character);
-				hud.m_name.text = (infusion != CreatureInfusion.None && creatureInfusionName.GetToggle() ? LocalizationWrapper.getTranslation(infusion.ToString()) + " " : "") + character.GetHoverName();
 			}
 		}
 

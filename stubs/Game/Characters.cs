@@ -65,7 +65,7 @@ public class Player : Humanoid
 {
 	public static Player m_localPlayer;
 	private static readonly List<Player> s_players = new();
-	private readonly HashSet<string> m_uniques = new();
+	public readonly HashSet<string> m_uniques = new();
 	public readonly List<string> m_messages = new();
 
 	public override void Awake()
