@@ -40,7 +40,6 @@ public class Character : MonoBehaviour
 	public BaseAI GetBaseAI() => GetComponent<BaseAI>();
 	public virtual string GetHoverName() => Localization.instance.Localize(m_name);
 	public float GetMaxHealth() => m_nview?.GetZDO()?.GetFloat("max_health", m_health) ?? m_health;
-	public float GetHealth() => m_nview?.GetZDO()?.GetFloat("health", GetMaxHealth()) ?? m_health;
 
 	// Maximum health is the base health; current health keeps its share of the maximum.
 	public void SetupMaxHealth()
@@ -57,11 +56,7 @@ public class Character : MonoBehaviour
 	public void OnDeath() => ZNetScene.instance.Destroy(gameObject);
 }
 
-public class Humanoid : Character
-{
-}
-
-public class Player : Humanoid
+public class Player : Character
 {
 	public static Player m_localPlayer;
 	private static readonly List<Player> s_players = new();

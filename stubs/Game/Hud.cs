@@ -18,7 +18,7 @@ public class Minimap : MonoBehaviour
 	public static Minimap instance;
 	public readonly List<PinData> m_pins = new();
 
-	public enum PinType { Icon0, Icon1, Death, Bed, Player, EventArea }
+	public enum PinType { EventArea }
 
 	public class PinData
 	{

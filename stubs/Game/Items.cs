@@ -12,7 +12,6 @@ public class ItemDrop : MonoBehaviour
 	public class ItemData
 	{
 		public SharedData m_shared = new();
-		public int m_stack = 1;
 		public bool m_equipped;
 		public GameObject m_dropPrefab;
 
@@ -34,7 +33,6 @@ public class ItemDrop : MonoBehaviour
 			public Skills.SkillType m_skillType;
 			public float m_timedBlockBonus = -1f;
 			public bool m_questItem;
-			public bool m_teleportable = true;
 			public PieceTable m_buildPieces;
 		}
 	}

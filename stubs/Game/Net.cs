@@ -98,13 +98,11 @@ public class ZDO
 	public void Set(string name, int value) => values[name] = value;
 	public void Set(string name, float value) => values[name] = value;
 	public void Set(string name, long value) => values[name] = value;
-	public void Set(string name, string value) => values[name] = value;
 	public void Set(string name, bool value) => values[name] = value ? 1 : 0;
 	public void Set(string name, ZDOID value) => values[name] = value;
 	public int GetInt(string name, int defaultValue = 0) => values.TryGetValue(name, out object v) && v is int i ? i : defaultValue;
 	public float GetFloat(string name, float defaultValue = 0f) => values.TryGetValue(name, out object v) && v is float f ? f : defaultValue;
 	public long GetLong(string name, long defaultValue = 0L) => values.TryGetValue(name, out object v) && v is long l ? l : defaultValue;
-	public string GetString(string name, string defaultValue = "") => values.TryGetValue(name, out object v) && v is string s ? s : defaultValue;
 	public bool GetBool(string name, bool defaultValue = false) => values.TryGetValue(name, out object v) && v is int i ? i != 0 : defaultValue;
 	public ZDOID GetZDOID(string name) => values.TryGetValue(name, out object v) && v is ZDOID z ? z : ZDOID.None;
 
@@ -117,7 +115,6 @@ public class ZDO
 	public Vector2s GetSector() => ZoneSystem.GetZone(position);
 	public void SetOwnerInternal(long uid) => owner = uid;
 	public void SetOwner(long uid) => owner = uid;
-	public long GetOwner() => owner;
 	public bool IsOwner() => owner == ZDOMan.GetSessionID();
 
 	public void Serialize(ZPackage pkg)
@@ -133,7 +130,6 @@ public class ZDO
 				case int i: pkg.Write(0); pkg.Write(i); break;
 				case float f: pkg.Write(1); pkg.Write(f); break;
 				case long l: pkg.Write(2); pkg.Write(l); break;
-				case string s: pkg.Write(3); pkg.Write(s); break;
 				case ZDOID z: pkg.Write(4); pkg.Write(z.UserID); pkg.Write((long)z.ID); break;
 			}
 		}
@@ -151,7 +147,6 @@ public class ZDO
 				0 => pkg.ReadInt(),
 				1 => pkg.ReadSingle(),
 				2 => pkg.ReadLong(),
-				3 => pkg.ReadString(),
 				_ => new ZDOID(pkg.ReadLong(), (uint)pkg.ReadLong()),
 			};
 		}
@@ -217,8 +212,6 @@ public class ZNetView : MonoBehaviour
 	}
 
 	public ZDO GetZDO() => m_zdo;
-	public bool IsValid() => m_zdo != null;
-	public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 	public void ClaimOwnership() => m_zdo?.SetOwner(ZDOMan.GetSessionID());
 }
 

@@ -31,7 +31,6 @@ namespace ServerSync
 		public SyncedConfigEntry(ConfigEntry<T> sourceConfig) => SourceConfig = sourceConfig;
 		public ConfigEntry<T> SourceConfig { get; }
 		public bool SynchronizedConfig = true;
-		public T Value { get => SourceConfig.Value; set => SourceConfig.Value = value; }
 	}
 
 	public class CustomSyncedValue<T>

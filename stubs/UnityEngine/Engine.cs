@@ -11,11 +11,8 @@ namespace UnityEngine
 	// The host: ticks one frame, sending the frame messages to every active behaviour.
 	public static class Engine
 	{
-		public static int frameCount;
-
 		public static void Tick()
 		{
-			++frameCount;
 			Time.time += Time.deltaTime;
 			BepInEx.ThreadingHelper.RunQueued();
 			foreach (string message in new[] { "FixedUpdate", "Update", "LateUpdate" })

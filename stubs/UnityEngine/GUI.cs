@@ -8,9 +8,9 @@ namespace UnityEngine
 {
 	public enum EventType { MouseUp, KeyDown, KeyUp, Repaint, Layout, Used }
 
-	public enum KeyCode { None, Tab, Return, KeypadEnter, Escape }
+	public enum KeyCode { None, Tab, Return, KeypadEnter }
 
-	public enum TextAnchor { UpperLeft, UpperCenter, MiddleCenter, LowerRight }
+	public enum TextAnchor { UpperLeft, UpperCenter, LowerRight }
 
 	public class Event
 	{

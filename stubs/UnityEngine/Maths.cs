@@ -51,7 +51,6 @@ namespace UnityEngine
 		public Color(float r, float g, float b, float a = 1f) { this.r = r; this.g = g; this.b = b; this.a = a; }
 		public static Color black => new(0, 0, 0);
 		public static Color white => new(1, 1, 1);
-		public static Color red => new(1, 0, 0);
 		public static Color yellow => new(1, 0.92f, 0.016f);
 		public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 	}
@@ -76,16 +75,13 @@ namespace UnityEngine
 		public static float Abs(float f) => Math.Abs(f);
 		public static int Max(int a, int b) => Math.Max(a, b);
 		public static float Max(float a, float b) => Math.Max(a, b);
-		public static float Min(float a, float b) => Math.Min(a, b);
 		public static int CeilToInt(float f) => (int)Math.Ceiling(f);
 		public static int RoundToInt(float f) => (int)Math.Round(f);
 	}
 
 	public static class Random
 	{
-		private static System.Random random = new();
-		public static void InitState(int seed) => random = new System.Random(seed);
-		public static float value => (float)random.NextDouble();
+		private static readonly System.Random random = new();
 		public static float Range(float min, float max) => min + (float)random.NextDouble() * (max - min);
 		public static int Range(int min, int max) => max <= min ? min : random.Next(min, max);
 

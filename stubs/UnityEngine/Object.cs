@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
 	[Flags]
-	public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 2 }
+	public enum HideFlags { None = 0, HideInHierarchy = 1 }
 
 	public class Object
 	{
