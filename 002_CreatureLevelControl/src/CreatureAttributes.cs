@@ -1,3 +1,4 @@
+using System.Linq;
 using HarmonyLib;
 using JetBrains.Annotations;
 using UnityEngine;
@@ -58,7 +59,7 @@ public class ChaosInfusion : MonoBehaviour
 	{
 		if (CreatureLevelControl.infusionColors.Count > 0)
 		{
-			CreatureLevelControl.SetInfusionColors(gameObject, new System.Collections.Generic.List<Color>(CreatureLevelControl.infusionColors.Values)[(int)Time.time % CreatureLevelControl.infusionColors.Count]);
+			CreatureLevelControl.SetInfusionColors(gameObject, CreatureLevelControl.infusionColors.Values.ElementAt((int)Time.time % CreatureLevelControl.infusionColors.Count));
 		}
 	}
 }
