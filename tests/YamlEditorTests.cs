@@ -96,7 +96,7 @@ public class YamlEditorTests
 			Plugin.configSync.IsSourceOfTruth = true;
 			Object.Destroy(manager);
 			File.WriteAllText(file, original);
-			frames();
+			YamlFileTests.waitForReload(() => Plugin.creatureConfigFileData.Value[1] == original);
 		}
 	}
 }

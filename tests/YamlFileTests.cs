@@ -48,7 +48,11 @@ public class YamlFileTests
 
 		string file = Path.Combine(TestGame.ConfigFolder, "CreatureConfig.yml");
 		File.WriteAllText(file, "boar:\n  health: [not closed\n");
-		waitForReload(() => false, 10);
+		for (int i = 0; i < 10; ++i)
+		{
+			Thread.Sleep(50);
+			Engine.Tick();
+		}
 		Assert.Equal(new[] { 200f }, Plugin.PrefabConfig["$enemy_boar"].baseHealth[new CreatureConfig.CreatureFilter()][0]);
 
 		File.WriteAllText(Path.Combine(TestGame.ConfigFolder, "CreatureConfigExtra.yml"), "boar:\n  health: 50\n");
@@ -63,14 +67,14 @@ public class YamlFileTests
 		waitForReload(() => Plugin.PrefabConfig["$enemy_boar"].sizeScalingFactor.Count == 0);
 	}
 
-	// Lets frames pass until done, or only the given number of frames when done never holds.
-	private static void waitForReload(System.Func<bool> done, int frames = 40)
+	// Lets frames pass until done, for five seconds at the most.
+	internal static void waitForReload(System.Func<bool> done)
 	{
-		for (int i = 0; i < frames && !done(); ++i)
+		for (int i = 0; i < 100 && !done(); ++i)
 		{
 			Thread.Sleep(50);
 			Engine.Tick();
 		}
-		Assert.True(frames < 40 || done());
+		Assert.True(done());
 	}
 }
