@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using HarmonyLib;
 using JetBrains.Annotations;
 using UnityEngine;
@@ -27,6 +28,11 @@ public partial class CreatureLevelControl
 		[UsedImplicitly]
 		private static void Postfix(EnemyHud __instance)
 		{
+			foreach (Character gone in NeedsUpdate.Keys.Where(c => !c).ToList())
+			{
+				NeedsUpdate.Remove(gone);
+			}
+
 			foreach (EnemyHud.HudData hud in __instance.m_huds.Values)
 			{
 				Character character = hud.m_character;

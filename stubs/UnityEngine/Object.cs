@@ -73,7 +73,7 @@ namespace UnityEngine
 		private static GameObject Clone(GameObject source, Transform parent, Vector3? position = null, Quaternion? rotation = null)
 		{
 			Dictionary<Object, Object> map = new();
-			GameObject copy = CopyHierarchy(source, parent, map);
+			GameObject copy = CopyHierarchy(source, parent, map, source.name + "(Clone)");
 			if (position is { } p) copy.transform.position = p;
 			if (rotation is { } r) copy.transform.rotation = r;
 			foreach (KeyValuePair<Object, Object> kv in map)
@@ -93,9 +93,9 @@ namespace UnityEngine
 			return copy;
 		}
 
-		private static GameObject CopyHierarchy(GameObject source, Transform parent, Dictionary<Object, Object> map)
+		private static GameObject CopyHierarchy(GameObject source, Transform parent, Dictionary<Object, Object> map, string name)
 		{
-			GameObject copy = new(parent == null ? source.name + "(Clone)" : source.name) { hideFlags = source.hideFlags, layer = source.layer };
+			GameObject copy = new(name) { hideFlags = source.hideFlags, layer = source.layer };
 			copy.activeSelf = source.activeSelf;
 			copy.transform.SetParent(parent, false);
 			copy.transform.localPosition = source.transform.localPosition;
@@ -110,7 +110,7 @@ namespace UnityEngine
 				copy.Attach(c);
 				map[component] = c;
 			}
-			foreach (Transform child in source.transform.children.ToList()) CopyHierarchy(child.gameObject, copy.transform, map);
+			foreach (Transform child in source.transform.children.ToList()) CopyHierarchy(child.gameObject, copy.transform, map, child.name);
 			return copy;
 		}
 	}
