@@ -59,11 +59,11 @@ public partial class CreatureLevelControl
 				};
 				indicator(hud, "cllc stars").text = showLevel && character.GetLevel() > 3 ? new string('★', character.GetLevel() - 1) : "";
 
-				string effect = character.IsBoss() ? API.GetAffixBoss(character) is var affix and not BossAffix.None ? affix.ToString() : "" : API.GetExtraEffectCreature(character) is var extra and not CreatureExtraEffect.None ? extra.ToString() : "";
-				bool effectText = visualExtraEffectIndicator.Value != VisualExtraEffectIndicator.Color;
-				bool effectColor = visualExtraEffectIndicator.Value != VisualExtraEffectIndicator.Text;
-				indicator(hud, "cllc effect").text = effect != "" && effectText ? LocalizationWrapper.getTranslation(effect) : "";
-				hud.m_name.color = effect != "" && effectColor ? Color.yellow : Color.white;
+				// Bosses show their affix, creatures their special effect; None shows nothing.
+				string effect = character.IsBoss() ? API.GetAffixBoss(character).ToString() : API.GetExtraEffectCreature(character).ToString();
+				bool hasEffect = effect != nameof(CreatureExtraEffect.None);
+				indicator(hud, "cllc effect").text = hasEffect && visualExtraEffectIndicator.Value != VisualExtraEffectIndicator.Color ? LocalizationWrapper.getTranslation(effect) : "";
+				hud.m_name.color = hasEffect && visualExtraEffectIndicator.Value != VisualExtraEffectIndicator.Text ? Color.yellow : Color.white;
 			}
 		}
 
