@@ -59,7 +59,9 @@ public class Game : MonoBehaviour
 {
 	public static Game instance;
 	public string m_StartLocation = "StartTemple";
+#pragma warning disable CS0414 // read by the plug-in's patch through its name
 	private bool m_firstSpawn = true;
+#pragma warning restore CS0414
 	private bool m_requestRespawn;
 
 	private void Awake() => instance = this;
