@@ -59,7 +59,7 @@ public class WorldLevelTests
 	[Fact]
 	public void ChancesComeFromTheDifficultyCustomRowsOrBossListAndRollALevel()
 	{
-		Assert.Equal(new[] { 97f, 3f, 0f, 0f }, API.LevelProbabilities(null!, 0, false));
+		Assert.Equal(new[] { 97f, 3f, 0f, 0f, 0f, 0f }, API.LevelProbabilities(null!, 0, false));
 		Plugin.difficulty.Value = Plugin.Difficulty.Custom;
 		Plugin.customLevelChances[2].Value = "80, 40";
 		Plugin.customBossLevelChances.Value = "40, 10";
@@ -89,7 +89,13 @@ public class WorldLevelTests
 		Plugin.maximumLevel.Value = Plugin.SpawnLevel.Two;
 		try
 		{
-			Assert.Equal(new[] { 0f, 64f, 36f }, API.LevelProbabilities(null!, 8, false));
+			Assert.Equal(new[] { 0f, 55f, 45f }, API.LevelProbabilities(null!, 8, false));
+			Plugin.difficulty.Value = Plugin.Difficulty.Medium;
+			Plugin.minimumLevel.Value = Plugin.SpawnLevel.Four;
+			Plugin.maximumLevel.Value = Plugin.SpawnLevel.Five;
+			Assert.Equal(new[] { 0f, 0f, 0f, 0f, 99.25f, 0.75f }, API.LevelProbabilities(null!, 4, false));
+			Plugin.minimumLevel.Value = Plugin.SpawnLevel.Five;
+			Assert.Equal(new[] { 0f, 0f, 0f, 0f, 0f, 100f }, API.LevelProbabilities(null!, 4, false));
 		}
 		finally
 		{

@@ -124,10 +124,10 @@ public partial class CreatureLevelControl
 	public static readonly int[] defaultSpawnDistance = { 500, 1500, 2500, 3500, 4500, 5500, 6500, 7500 };
 
 	/// <summary>
-	/// One row per world level, each the chances for one, two and three stars; the step makes a
+	/// One row per world level, each the chances for one through five stars; the step makes a
 	/// difficulty harder.
 	/// </summary>
-	private static float[][] levelChances(float step) => Enumerable.Range(0, defaultWorldLevelDays.Length + 1).Select(w => new[] { step * (w + 1), step * w / 2, step * w / 4 }).ToArray();
+	private static float[][] levelChances(float step) => Enumerable.Range(0, defaultWorldLevelDays.Length + 1).Select(w => new[] { step * (w + 1), step * w / 2, step * w / 4, step * w / 8, step * w / 16 }).ToArray();
 
 	public static readonly float[][] defaultCustomLevelChances = levelChances(3);
 	public static readonly Dictionary<Difficulty, float[][]> levelConfig = new()
