@@ -134,6 +134,7 @@ public class LiveCreatureTests
 			Assert.Equal(30f, boar.GetMaxHealth());
 			Plugin.creatureConfigFileActive.Value = Toggle.On;
 			Assert.Equal(5f, boar.GetMaxHealth());
+			Assert.Equal(2f, boss.m_speed);
 			Assert.Equal(1.1f, boar.transform.localScale.x, 3);
 		}
 		finally

@@ -96,6 +96,7 @@ public partial class CreatureLevelControl
 	/// <summary>
 	/// Health and movement speed from the originals: the yaml's values for the creature's world
 	/// level and stars, else the settings (per star ones for bosses: the boss settings), in percent.
+	/// A boss keeps its own speed: the movement speed setting reaches only ordinary creatures.
 	/// </summary>
 	public static void SetPersistedCharacterAttributes(Character character)
 	{
@@ -113,7 +114,7 @@ public partial class CreatureLevelControl
 			character.m_health *= character.ReadValueFromEnumWithWorldLevelAndStarsFromConfig(BossAffix.Twin, (CreatureConfig c) => c.worldLevelToBossAffixFactor) ?? bossAffixPowerTwin.Value / 100f;
 		}
 
-		float speed = Utils.ReadWithWorldLevelAndStarsFromConfig(character, c => c.baseMovementSpeed) ?? creatureMovementSpeed.Value;
+		float speed = Utils.ReadWithWorldLevelAndStarsFromConfig(character, c => c.baseMovementSpeed) ?? (character.IsBoss() ? 100f : creatureMovementSpeed.Value);
 		float speedPerStar = Utils.ReadWithWorldLevelFromConfig(character, c => c.movementSpeedGainPerStar) ?? 0f;
 		float speedFactor = speed / 100f * (1f + speedPerStar / 100f * stars);
 		character.m_speed = original.speed * speedFactor;
