@@ -38,9 +38,7 @@ public static class TestGame
 		Start();
 		ZDO zdo = ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
 		zdo.Set("level", level);
-		Character character = ZNetScene.instance.CreateObject(zdo).GetComponent<Character>();
-		character.GetBaseAI().m_spawnPoint = position;
-		return character;
+		return ZNetScene.instance.CreateObject(zdo).GetComponent<Character>();
 	}
 
 	/// <summary>

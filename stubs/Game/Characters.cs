@@ -86,6 +86,9 @@ public class Player : Character
 public class BaseAI : MonoBehaviour
 {
 	public Vector3 m_spawnPoint;
+
+	// The spawn point is where the creature wakes.
+	private void Awake() => m_spawnPoint = transform.position;
 }
 
 public class MonsterAI : BaseAI
