@@ -68,6 +68,9 @@ namespace UnityEngine
 			return original is GameObject ? (T)(Object)copy : (T)(Object)copy.GetComponent(original.GetType());
 		}
 
+		// Each copy gets its own list, set or dictionary, holding the same items.
+		private static readonly Type[] copiedCollections = { typeof(List<>), typeof(HashSet<>), typeof(Dictionary<,>) };
+
 		// Copies the object, its children and its components' fields, remapping references within
 		// the copied hierarchy, then sends Awake to what is active.
 		private static GameObject Clone(GameObject source, Transform parent, Vector3? position = null, Quaternion? rotation = null)
@@ -85,6 +88,7 @@ namespace UnityEngine
 					{
 						object value = field.GetValue(kv.Key);
 						if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
+						else if (value?.GetType() is { IsGenericType: true } type && copiedCollections.Contains(type.GetGenericTypeDefinition())) value = Activator.CreateInstance(type, value);
 						field.SetValue(c, value);
 					}
 				}
