@@ -66,10 +66,12 @@ public class ItemRulesTests
 	}
 
 	[Fact]
-	public void ValuesThatDoNotFitAStructAreReportedWithTheirPath()
+	public void StructsParseFromAPlainMappingAndValuesThatDoNotFitAreReportedWithTheirPath()
 	{
+		Assert.Equal(1, process("ore:\n  teleportable: {amount: 1}\n")["CopperOre"].worldLevelToItemTeleportable![0]!.Value.amount);
 		ItemConfig.ConfigFile file = new();
-		file.Parse(new DeserializerBuilder().Build().Deserialize<object>("ore:\n  teleportable:\n    2: {amount: 1, range: 5}\n  weight: heavy\n"));
+		file.Parse(new DeserializerBuilder().Build().Deserialize<object>("ore:\n  teleportable:\n    2: {amount: 1, range: 5}\n  weight: heavy\nwood:\n  teleportable: {amount: [1]}\n"));
+		Assert.Contains("wood.teleportable.amount is not Int32", file.configErrors);
 		Assert.Contains("ore.teleportable.2 contains invalid key 'range'. Allowed keys are amount, cooldown, loss.", file.configErrors);
 		Assert.Contains("ore.weight is not a Single describing a weight multiplier", file.configErrors);
 	}

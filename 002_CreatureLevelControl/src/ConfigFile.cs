@@ -378,7 +378,7 @@ public abstract class ConfigFile
 						args = new[] { obj, null };
 						// parseScalar is private and generic, so it is reached by reflection for
 						// the field's type. Its out value comes back in args[1].
-						if (!(bool)typeof(ConfigFile).GetMethod("parseScalar", BindingFlags.Instance | BindingFlags.NonPublic)!.MakeGenericMethod(field.FieldType).Invoke(this, args)!)
+						if (obj is not string || !(bool)typeof(ConfigFile).GetMethod("parseScalar", BindingFlags.Instance | BindingFlags.NonPublic)!.MakeGenericMethod(field.FieldType).Invoke(this, args)!)
 						{
 							configErrors.Add(path + "." + field.Name + " is not " + field.FieldType.Name);
 							continue;
@@ -389,6 +389,11 @@ public abstract class ConfigFile
 						// Nested struct fields recurse with the same args layout. The path grows
 						// by the field's type name, not its field name.
 						args = new[] { obj, null, path + "." + field.FieldType.Name };
+						if (obj is not Dictionary<object, object>)
+						{
+							configErrors.Add(path + "." + field.Name + " is not " + field.FieldType.Name);
+							continue;
+						}
 						typeof(ConfigFile).GetMethod("parseStructFromDict", BindingFlags.Instance | BindingFlags.NonPublic)!.MakeGenericMethod(field.FieldType).Invoke(this, args);
 					}
 
@@ -480,7 +485,7 @@ public abstract class ConfigFile
 					}
 					else
 					{
-						if (!firstKey && !typeof(T).IsPrimitive && !typeof(T).IsEnum && parseStructFromDict<T>(dict, out val, sect.Path + "." + key))
+						if (firstKey && !typeof(T).IsPrimitive && !typeof(T).IsEnum && parseStructFromDict<T>(dict, out val, sect.Path + "." + key))
 						{
 							target = Enumerable.Repeat((T?)val, CreatureLevelControl.defaultWorldLevelDays.Length + 1).Select((v, i) => new { v, i }).ToDictionary(k => k.i, k => k.v);
 							break;
@@ -705,6 +710,10 @@ public abstract class ConfigFile
 					else {
 						configErrors.Add(sect.Path + "." + key + " contains invalid value " + str + ", expecting default, float, " + parsed.error + " or dictionary");
 					}
+				}
+				else
+				{
+					configErrors.Add(sect.Path + "." + key + " is not integer, List, 'default' nor Map");
 				}
 			}
 			else if (typeof(T) == typeof(CreatureLevelControl.ModifyDamage) && ParseProbabilityMap(sect.Path + "." + key, obj) is { } probabilityList)
