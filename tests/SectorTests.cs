@@ -60,6 +60,19 @@ public class SectorTests
 			ZNet.instance.m_netTime += 6;
 			Engine.Tick();
 			Assert.Empty(Minimap.instance.m_pins);
+			// A dedicated server has no map, and the ping it receives shows nowhere.
+			Minimap map = Minimap.instance;
+			Minimap.instance = null;
+			try
+			{
+				for (int i = 0; i < 2; ++i) kill("Boar", here);
+			}
+			finally
+			{
+				Minimap.instance = map;
+			}
+			Assert.Equal(2, levelAt(here));
+			Assert.Empty(map.m_pins);
 			Plugin.displayCreatureSectorLevel.Value = Toggle.Off;
 			Assert.Null(GameObject.Find("sectorlevellabel"));
 

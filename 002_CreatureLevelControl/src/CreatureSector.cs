@@ -92,8 +92,11 @@ public class CreatureSector : MonoBehaviour
       outline.effectDistance = new Vector2(1, -1);
       updateVisibility();
 
-      displayCreatureSectorLevel.SettingChanged += (_, _) => updateVisibility();
+      displayCreatureSectorLevel.SettingChanged -= visibilityChanged;
+      displayCreatureSectorLevel.SettingChanged += visibilityChanged;
     }
+
+    private static readonly EventHandler visibilityChanged = (_, _) => updateVisibility();
 
     private static void updateVisibility() => minimapSectorText?.gameObject.SetActive(Utils.GetToggle(displayCreatureSectorLevel));
   }
@@ -131,6 +134,8 @@ public class CreatureSector : MonoBehaviour
 
     private static void HandleSectorLevelUp(long id, ZPackage package)
     {
+      // A dedicated server has no map to ping.
+      if (Minimap.instance == null) return;
       Vector3 position = package.ReadVector3();
       string name = package.ReadString();
       // Only the head of the queue is checked for removal. A pin queued with an earlier removal
