@@ -76,7 +76,7 @@ public class CreatureConfig
 				}
 				if (GlobalKeys != null && GlobalKeys.Count != other.GlobalKeys!.Count)
 				{
-					return GlobalKeys.Count < other.GlobalKeys.Count ? -1 : 1;
+					return GlobalKeys.Count > other.GlobalKeys.Count ? -1 : 1;
 				}
 			}
 			foreach (CreatureMode priority in modePriorities)

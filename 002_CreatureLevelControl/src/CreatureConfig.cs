@@ -412,6 +412,9 @@ public class CreatureConfig
 					SortedDictionary<CreatureFilter, Section> spawnSections = getSections(spawnSection);
 					AssignCreatureMode(ParseWorldlevelToFloatMap, creatureConfig.sectorCount, spawnSections, "count");
 					AssignCreatureMode(ParseWorldlevelToFloatMap, creatureConfig.sectorStars, spawnSections, "stars");
+					spawnSections.Remove(new CreatureFilter());
+					foreach (Section subSection in spawnSections.Values)
+						subSection.Dispose();
 				}
 				sections.Remove(new CreatureFilter());
 				foreach (Section subSection in sections.Values)

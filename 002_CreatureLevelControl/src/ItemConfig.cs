@@ -134,7 +134,7 @@ public class ItemConfig
         yield return "equipment";
         break;
       case ItemDrop.ItemData.ItemType.Trophy:
-        string[] bossTrophies = ["eikthyr", "elder", "bonemass", "dragonqueen", "goblinking", "SeekerQueen", "fader", "frozenking"];
+        string[] bossTrophies = ["eikthyr", "elder", "bonemass", "dragonqueen", "goblinking", "seekerqueen", "fader", "frozenking"];
         // Matched by suffix of the name token, and the comparison is case-sensitive.
         yield return bossTrophies.Any(itemData.m_name.EndsWith) ? "boss trophy": "trophy";
         break;
