@@ -57,9 +57,6 @@ public class SectorTests
 
 			Engine.Tick();
 			Assert.Equal("Sector Level: 1", GameObject.Find("sectorlevellabel").GetComponent<Text>().text);
-			ZNet.instance.m_netTime += 6;
-			Engine.Tick();
-			Assert.Empty(Minimap.instance.m_pins);
 			// A dedicated server has no map, and the ping it receives shows nowhere.
 			Minimap map = Minimap.instance;
 			Minimap.instance = null;
@@ -72,7 +69,10 @@ public class SectorTests
 				Minimap.instance = map;
 			}
 			Assert.Equal(2, levelAt(here));
-			Assert.Empty(map.m_pins);
+			Assert.Single(map.m_pins);
+			ZNet.instance.m_netTime += 6;
+			Engine.Tick();
+			Assert.Empty(Minimap.instance.m_pins);
 			Plugin.displayCreatureSectorLevel.Value = Toggle.Off;
 			Assert.Null(GameObject.Find("sectorlevellabel"));
 
