@@ -93,7 +93,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-	// The namespace that CreatureLevelControl.2.cs imports; nothing of it is called.
+	// The namespace that CreatureLevelControl.Awake.cs imports; nothing of it is called.
 	public class ManualLogSource
 	{
 	}
