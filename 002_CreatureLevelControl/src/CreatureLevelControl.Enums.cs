@@ -10,8 +10,6 @@ namespace CreatureLevelControl;
 
 public partial class CreatureLevelControl : BaseUnityPlugin
 {
-	#region orig readonly
-
 	private enum VisualExtraEffectIndicator
 	{
 		[Localized(VisualExtraEffectIndicator.Color)]
@@ -168,5 +166,4 @@ public partial class CreatureLevelControl : BaseUnityPlugin
 		[Localized(CreatureSectorAnnouncementScope.Off)]
 		Off
 	}
-	#endregion
 }
