@@ -210,10 +210,10 @@ namespace CreatureLevelControl
     /// <summary>Set the effect of a boss to a status, this doesn't depend on the config randomization chances</summary>
     public static void SetAffixBoss(Character character, BossAffix affix)
     {
-      string[] boses = { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "FrozenKing" };
+      string[] bosses = { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing", "SeekerQueen", "Fader", "FrozenKing" };
       // Summoner is kept only for the listed boss prefabs, matched by name with "(Clone)" removed.
       if (affix == BossAffix.Summoner &&
-          !boses.Contains(character.name.Replace("(Clone)", "")))
+          !bosses.Contains(character.name.Replace("(Clone)", "")))
       {
         affix = BossAffix.None;
       }
@@ -243,18 +243,18 @@ namespace CreatureLevelControl
           ZPackage zpackage = new ZPackage();
           character.m_nview.GetZDO().Serialize(zpackage);
           zpackage.SetPos(0);
-          ZDO clonezDO = new ZDO();
-          clonezDO.Init();
+          ZDO cloneZDO = new ZDO();
+          cloneZDO.Init();
           // A fresh ID keeps the copy a separate object instead of a second view of the boss's
           // ZDO.
-          clonezDO.m_uid = Utils.GenerateNewZDOID();
-          clonezDO.Deserialize(zpackage);
-          clonezDO.SetRotation(UnityEngine.Quaternion.Euler(0.0f, UnityEngine.Random.Range(0.0f, 360f), 0.0f));
-          clonezDO.SetPosition(character.transform.localPosition + UnityEngine.Random.insideUnitSphere * 0.5f);
-          clonezDO.SetOwnerInternal(ZDOMan.GetSessionID());
+          cloneZDO.m_uid = Utils.GenerateNewZDOID();
+          cloneZDO.Deserialize(zpackage);
+          cloneZDO.SetRotation(UnityEngine.Quaternion.Euler(0.0f, UnityEngine.Random.Range(0.0f, 360f), 0.0f));
+          cloneZDO.SetPosition(character.transform.localPosition + UnityEngine.Random.insideUnitSphere * 0.5f);
+          cloneZDO.SetOwnerInternal(ZDOMan.GetSessionID());
           // Registering the ZDO lets ZNetScene instantiate it and lets GetTwinBoss find it later.
-          ZDOMan.instance.m_objectsByID.Add(clonezDO.m_uid, clonezDO);
-          Character component = ZNetScene.instance.CreateObject(clonezDO).GetComponent<Character>();
+          ZDOMan.instance.m_objectsByID.Add(cloneZDO.m_uid, cloneZDO);
+          Character component = ZNetScene.instance.CreateObject(cloneZDO).GetComponent<Character>();
           Vector3 vec = UnityEngine.Random.insideUnitSphere;
           // The push never points downward, so the copy is not forced into the ground.
           if (vec.y < 0.0)
@@ -317,7 +317,7 @@ namespace CreatureLevelControl
         affix = CreatureExtraEffect.None;
         foreach (var configEntry in CreatureLevelControl.customCreatureAffixChances)
         {
-          CreatureExtraEffect key = (CreatureExtraEffect)configEntry.Key;
+          CreatureExtraEffect key = configEntry.Key;
           // probability is spent entry by entry, and an entry listed in filtered never wins. The
           // first entry that drives it below 0 is chosen.
           if (!filtered.Contains(key) && (probability -= configEntry.Value.Value) < 0)
@@ -372,7 +372,7 @@ namespace CreatureLevelControl
       CreatureInfusion infusion = random ?? CreatureInfusion.None;
       if (!random.HasValue)
       {
-        // Levels without a modifier use 1, so the roll at 345 always passes.
+        // Levels without a modifier use 1, so the roll below always passes.
         if (!CreatureLevelControl.infusionProbabilityModifiersByLevel.TryGetValue(character.GetLevel(),
               out float prob))
         {
@@ -383,7 +383,7 @@ namespace CreatureLevelControl
         {
           foreach (var configEntry in CreatureLevelControl.customCreatureInfusionChances)
           {
-            CreatureInfusion key = (CreatureInfusion)configEntry.Key;
+            CreatureInfusion key = configEntry.Key;
             if (!filtered.Contains(key) && (probability -= configEntry.Value.Value) < 0)
             {
               infusion = key;
