@@ -173,17 +173,17 @@ namespace CreatureLevelControl
 
 			foreach (string path in CreatureLevelControl.configFilePaths)
 			{
-				FileSystemWatcher Watcher = new(path, loader.FilePattern);
-				Watcher.Changed += consumeConfigFileEvent;
-				Watcher.Created += consumeConfigFileEvent;
-				Watcher.Renamed += consumeConfigFileEvent;
-				Watcher.IncludeSubdirectories = true;
+				FileSystemWatcher watcher = new(path, loader.FilePattern);
+				watcher.Changed += consumeConfigFileEvent;
+				watcher.Created += consumeConfigFileEvent;
+				watcher.Renamed += consumeConfigFileEvent;
+				watcher.IncludeSubdirectories = true;
 				// Events are raised through BepInEx's synchronizing object rather than on the
 				// watcher's own thread.
-				Watcher.SynchronizingObject = ThreadingHelper.SynchronizingObject;
-				Watcher.EnableRaisingEvents = true;
+				watcher.SynchronizingObject = ThreadingHelper.SynchronizingObject;
+				watcher.EnableRaisingEvents = true;
 				// Kept referenced, since a collected watcher stops raising events.
-				watchers.Add(Watcher);
+				watchers.Add(watcher);
 			}
 		}
 
@@ -254,11 +254,11 @@ namespace CreatureLevelControl
 			[HarmonyPriority(Priority.VeryLow)]
 			private static void Postfix(bool ___m_firstSpawn)
 			{
-				foreach (ConfigFile.Loader cfgs in ConfigFile.loaders)
+				foreach (ConfigFile.Loader loader in ConfigFile.loaders)
 				{
-					if (___m_firstSpawn && cfgs.ConfigFile != null)
+					if (___m_firstSpawn && loader.ConfigFile != null)
 					{
-						cfgs.ProcessConfig();
+						loader.ProcessConfig();
 					}
 				}
 			}
@@ -272,13 +272,12 @@ namespace CreatureLevelControl
 		}
 
 		[HarmonyPatch(typeof(ZNet), nameof(ZNet.Awake))]
-		private static class RegisterRPCPatch
+		private static class DedicatedServerConfigLoading
 		{
 			[UsedImplicitly]
 			private static void Postfix(ZNet __instance)
 			{
-				bool isServer = __instance.IsDedicated() && __instance.IsServer();
-				if (isServer)
+				if (__instance.IsDedicated() && __instance.IsServer())
 				{
 					loadConfigFile();
 				}
