@@ -375,11 +375,11 @@ public class CreatureConfig
 		protected override void ParsePrimarySection(Section creatureSection)
 		{
 
-			string localizedString = creatureSection.dictKey.ToLower();
+			string key = creatureSection.dictKey.ToLower();
 			// Sections with the same name, in any of the matched files, merge into one
 			// CreatureConfig.
-			if (!configs.TryGetValue(localizedString, out CreatureConfig creatureConfig))
-				configs[localizedString] = creatureConfig = new CreatureConfig();
+			if (!configs.TryGetValue(key, out CreatureConfig creatureConfig))
+				configs[key] = creatureConfig = new CreatureConfig();
 
 			SortedDictionary<CreatureFilter, Section> sections = getSections(creatureSection);
 			AssignCreatureMode(ParseWorldlevelToFloatMap, creatureConfig.worldLevelToStars, sections, "stars");
@@ -404,16 +404,16 @@ public class CreatureConfig
 			ParseEnumConfig(ref creatureConfig.worldLevelToBossAffixFactor, creatureSection, "affix power");
 			AssignCreatureMode(ParseEnumConfig<CreatureInfusion>, creatureConfig.worldLevelToInfusion, sections, "infusion");
 
-			using (Section? spawnSection = section(creatureSection, "sector"))
+			using (Section? sectorSection = section(creatureSection, "sector"))
 			{
-				if (spawnSection != null)
+				if (sectorSection != null)
 				{
 					// Sector settings get their own filter tree built under the "sector" section.
-					SortedDictionary<CreatureFilter, Section> spawnSections = getSections(spawnSection);
-					AssignCreatureMode(ParseWorldlevelToFloatMap, creatureConfig.sectorCount, spawnSections, "count");
-					AssignCreatureMode(ParseWorldlevelToFloatMap, creatureConfig.sectorStars, spawnSections, "stars");
-					spawnSections.Remove(new CreatureFilter());
-					foreach (Section subSection in spawnSections.Values)
+					SortedDictionary<CreatureFilter, Section> sectorSections = getSections(sectorSection);
+					AssignCreatureMode(ParseWorldlevelToFloatMap, creatureConfig.sectorCount, sectorSections, "count");
+					AssignCreatureMode(ParseWorldlevelToFloatMap, creatureConfig.sectorStars, sectorSections, "stars");
+					sectorSections.Remove(new CreatureFilter());
+					foreach (Section subSection in sectorSections.Values)
 						subSection.Dispose();
 				}
 				sections.Remove(new CreatureFilter());
@@ -441,18 +441,18 @@ public class CreatureConfig
 		{
 			foreach (KeyValuePair<string, CreatureConfig> configKv in configs)
 			{
-				foreach (KeyValuePair<CreatureFilter, Dictionary<int, float[]>> first in configKv.Value.worldLevelToStars)
+				foreach (KeyValuePair<CreatureFilter, Dictionary<int, float[]>> filterKv in configKv.Value.worldLevelToStars)
 				{
-					float[]? message = null;
-					foreach (KeyValuePair<int, float[]> second in first.Value)
+					float[]? lastWarned = null;
+					foreach (KeyValuePair<int, float[]> worldLevelKv in filterKv.Value)
 					{
 						// The small tolerance absorbs float rounding. A null array sums to null,
 						// so the check fails and it is skipped. An array equal to the previous
 						// world level's array is not reported again.
-						if (!(second.Value?.Sum() > 100.0001f) || (message != null && message.SequenceEqual(second.Value))) continue;
-						message = second.Value;
+						if (!(worldLevelKv.Value?.Sum() > 100.0001f) || (lastWarned != null && lastWarned.SequenceEqual(worldLevelKv.Value))) continue;
+						lastWarned = worldLevelKv.Value;
 						configWarnings.Add(
-							$"{configKv.Key}{(first.Key.Equals(new CreatureFilter()) ? "" : $" in {first.Key} mode")} has a sum of probabilities greater than 100% for its 'stars' setting at world level {second.Key}. Note that the sum of probabilites for individual star levels MUST be equal or lower than 100%, otherwise probabilities exceeding 100% will be ignored.\nWith the current configuration this group would have the following base probabilities: {string.Join(", ", API.zeroProbabilities(second.Value).Select((p, i) => $"{i} stars: {p}%"))}.");
+							$"{configKv.Key}{(filterKv.Key.Equals(new CreatureFilter()) ? "" : $" in {filterKv.Key} mode")} has a sum of probabilities greater than 100% for its 'stars' setting at world level {worldLevelKv.Key}. Note that the sum of probabilites for individual star levels MUST be equal or lower than 100%, otherwise probabilities exceeding 100% will be ignored.\nWith the current configuration this group would have the following base probabilities: {string.Join(", ", API.zeroProbabilities(worldLevelKv.Value).Select((p, i) => $"{i} stars: {p}%"))}.");
 					}
 				}
 
@@ -466,11 +466,11 @@ public class CreatureConfig
 			}
 
 			void verifyWorldLevelFloatConfigs<T>(SortedDictionary<CreatureFilter, Dictionary<int, Dictionary<T, float[]>>> dict,
-				Dictionary<T, ConfigEntry<float>> defaultsDict, string nameString, KeyValuePair<string, CreatureConfig> a) where T : struct, IConvertible
+				Dictionary<T, ConfigEntry<float>> defaultsDict, string nameString, KeyValuePair<string, CreatureConfig> configKv) where T : struct, IConvertible
 			{
 				foreach (KeyValuePair<CreatureFilter, Dictionary<int, Dictionary<T, float[]>>> outerKv in dict)
 				{
-					Dictionary<T, float>? message = null;
+					Dictionary<T, float>? lastWarned = null;
 					foreach (KeyValuePair<int, Dictionary<T, float[]>> kv in outerKv.Value)
 						for (int i = kv.Value.Values.Select(v => (v ?? new float[1]).Length).DefaultIfEmpty(1).Max(), j = 0; j < i; ++j)
 						{
@@ -503,13 +503,13 @@ public class CreatureConfig
 							// push it over.
 							if (!(dictMessage.Values.Sum() > 101.1f
 									&& Mathf.Abs(messageValues.Values.Sum() - 100f) > 1.1f
-									&& (message == null || !message.SequenceEqual(dictMessage)))) continue;
+									&& (lastWarned == null || !lastWarned.SequenceEqual(dictMessage)))) continue;
 							// When the explicit chances stay below 100%, the message lists the
 							// defaults too, since only they push the sum over.
 							bool subunitary = messageValues.Values.Sum() < 100f;
-							message = dictMessage;
+							lastWarned = dictMessage;
 							configWarnings.Add(
-								$"{a.Key}{(outerKv.Key.Equals(new CreatureFilter()) ? "" : $" in configuration {outerKv.Key}")} has a sum of {nameString} chances greater than 100% for {j} stars at world level {kv.Key}{(known && subunitary ? " (including default probabilities from config)" : "")}. Some effects may not happen at all with the current configuration. Specified chances are: {string.Join(", ", (subunitary ? dictMessage : messageValues).Select(kv => $"{kv.Key}: {kv.Value}%"))}.");
+								$"{configKv.Key}{(outerKv.Key.Equals(new CreatureFilter()) ? "" : $" in configuration {outerKv.Key}")} has a sum of {nameString} chances greater than 100% for {j} stars at world level {kv.Key}{(known && subunitary ? " (including default probabilities from config)" : "")}. Some effects may not happen at all with the current configuration. Specified chances are: {string.Join(", ", (subunitary ? dictMessage : messageValues).Select(kv => $"{kv.Key}: {kv.Value}%"))}.");
 						}
 				}
 			}
