@@ -29,9 +29,9 @@ public class ItemConfig
 
       foreach (GameObject prefab in ObjectDB.instance.m_items)
       {
-        if (prefab.GetComponent<ItemDrop>() is { } configurable)
+        if (prefab.GetComponent<ItemDrop>() is { } itemDrop)
         {
-          predefinedGroups.Add(prefab.name, itemGroups(configurable.m_itemData.m_shared).ToArray());
+          predefinedGroups.Add(prefab.name, itemGroups(itemDrop.m_itemData.m_shared).ToArray());
         }
       }
     }
@@ -272,23 +272,23 @@ public class ItemConfig
       return itemOverrides;
     }
 
-    protected override void ParsePrimarySection(Section creatureSection)
+    protected override void ParsePrimarySection(Section itemSection)
     {
       // Keys are lowercased to match item names. Sections with the same key merge into one entry.
-      string key = creatureSection.dictKey.ToLower();
+      string key = itemSection.dictKey.ToLower();
       if (!configs.TryGetValue(key, out ItemConfig config))
       {
         configs[key] = config = new ItemConfig();
       }
-      ParseScalarFromObject(ref config.itemWeight, creatureSection, "weight");
-      ParseScalarFromObject(ref config.itemWeightFactor, creatureSection, "weight factor");
-      ParseWorldlevelToSingleScalar(ref config.worldLevelToLootAmount, creatureSection, "amount");
-      ParseScalarFromObject(ref config.itemStack, creatureSection, "stack");
-      ParseScalarFromObject(ref config.itemStackFactor, creatureSection, "stack factor");
-      ParseWorldlevelToSingleScalar(ref config.worldLevelToLootPickup, creatureSection, "pickup");
-      ParseWorldlevelToSingleScalar(ref config.worldLevelToItemTeleportable, creatureSection, "teleportable");
-      ParseScalarFromObject(ref config.itemFloating, creatureSection, "floating");
-      ParseWorldlevelToSingleScalar(ref config.worldLevelToItemLoss, creatureSection, "loss");
+      ParseScalarFromObject(ref config.itemWeight, itemSection, "weight");
+      ParseScalarFromObject(ref config.itemWeightFactor, itemSection, "weight factor");
+      ParseWorldlevelToSingleScalar(ref config.worldLevelToLootAmount, itemSection, "amount");
+      ParseScalarFromObject(ref config.itemStack, itemSection, "stack");
+      ParseScalarFromObject(ref config.itemStackFactor, itemSection, "stack factor");
+      ParseWorldlevelToSingleScalar(ref config.worldLevelToLootPickup, itemSection, "pickup");
+      ParseWorldlevelToSingleScalar(ref config.worldLevelToItemTeleportable, itemSection, "teleportable");
+      ParseScalarFromObject(ref config.itemFloating, itemSection, "floating");
+      ParseWorldlevelToSingleScalar(ref config.worldLevelToItemLoss, itemSection, "loss");
     }
   }
 
