@@ -171,7 +171,7 @@ public class CreatureSector : MonoBehaviour
   public static CreatureSector? currentSector(ZNetView netView)
   {
     Vector2s sector = netView.GetZDO().GetSector();
-    return creatureSectors.FirstOrDefault(cz => cz.zNetView.GetZDO().GetSector() == sector);
+    return creatureSectors.FirstOrDefault(creatureSector => creatureSector.zNetView.GetZDO().GetSector() == sector);
   }
   /// <summary>
   /// Entries that fail to parse or equal 0 are dropped: "50,abc,0,100" gives [50, 100].
@@ -218,16 +218,16 @@ public class CreatureSector : MonoBehaviour
     if (starThresholds == null) starThresholds = SectorLevels.ToArray();
 
     float maxKills = 0;
-    foreach (CreatureSector cz in creatureSectors)
+    foreach (CreatureSector creatureSector in creatureSectors)
     {
-      if (cz.zNetView.GetZDO()?.GetSector() is Vector2s currentZdoSector)
+      if (creatureSector.zNetView.GetZDO()?.GetSector() is Vector2s currentZdoSector)
       {
         Vector2s distance = currentZdoSector - sector;
         if (Math.Abs(distance.x) <= 1
             && Math.Abs(distance.y) <= 1
-            && maxKills < cz.sectorKills)
+            && maxKills < creatureSector.sectorKills)
         {
-          maxKills = cz.sectorKills;
+          maxKills = creatureSector.sectorKills;
         }
       }
     }
@@ -249,7 +249,7 @@ public class CreatureSector : MonoBehaviour
   /// </summary>
   private void increaseSectorKills(List<CreatureSector> neighborSectors, float count)
   {
-    float maxKills = neighborSectors.Max(cz => cz.sectorKills);
+    float maxKills = neighborSectors.Max(creatureSector => creatureSector.sectorKills);
 
     sectorKills += count;
 
@@ -306,13 +306,13 @@ public class CreatureSector : MonoBehaviour
       { 1, new HashSet<int>{-1, 0, 1} }
     };
     List<CreatureSector> sectors = new();
-    foreach (CreatureSector cz in creatureSectors)
+    foreach (CreatureSector creatureSector in creatureSectors)
     {
-      Vector2s distance = cz.zNetView.GetZDO().GetSector() - sector;
+      Vector2s distance = creatureSector.zNetView.GetZDO().GetSector() - sector;
       if (Math.Abs(distance.x) <= 1 && Math.Abs(distance.y) <= 1)
       {
         neighborOffsets[distance.x].Remove(distance.y);
-        sectors.Add(cz);
+        sectors.Add(creatureSector);
       }
     }
 
@@ -328,21 +328,21 @@ public class CreatureSector : MonoBehaviour
 
     float? increaseCount = Utils.ReadWithWorldLevelAndStarsFromConfig(character, c => c.sectorCount);
     // Every sector in the 3x3 block gets the count, or 1 when none is configured.
-    foreach (CreatureSector cz in sectors) cz.increaseSectorKills(sectors, increaseCount ?? 1);
+    foreach (CreatureSector creatureSector in sectors) creatureSector.increaseSectorKills(sectors, increaseCount ?? 1);
   }
 
   public static void resetSectorKills(ZNetView netView)
   {
     Vector2s sector = netView.GetZDO().GetSector();
 
-    foreach (CreatureSector cz in creatureSectors)
+    foreach (CreatureSector creatureSector in creatureSectors)
     {
-      Vector2s distance = cz.zNetView.GetZDO().GetSector() - sector;
+      Vector2s distance = creatureSector.zNetView.GetZDO().GetSector() - sector;
       if (Math.Abs(distance.x) <= 1 && Math.Abs(distance.y) <= 1)
       {
         // Ownership is claimed before destroying the networked object.
-        cz.GetComponent<ZNetView>().ClaimOwnership();
-        ZNetScene.instance.Destroy(cz.gameObject);
+        creatureSector.GetComponent<ZNetView>().ClaimOwnership();
+        ZNetScene.instance.Destroy(creatureSector.gameObject);
       }
     }
   }
