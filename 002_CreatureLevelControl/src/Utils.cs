@@ -273,8 +273,8 @@ public static class Utils
 		Func<CreatureConfig, SortedDictionary<CreatureConfig.CreatureFilter, Dictionary<int, Dictionary<T, U[]>>>>?
 			configGetter, out Dictionary<T, int> usedStars) where T : struct where U : struct
 	{
-		Dictionary<T, int> UsedStars = usedStars = new Dictionary<T, int>();
-		Dictionary<T, U> values = CreatureModeChooser(
+		Dictionary<T, int> mergedUsedStars = usedStars = new Dictionary<T, int>();
+		return CreatureModeChooser(
 			new Dictionary<T, U>(),
 			enumReaderAccumulator,
 			ModeReader(character,
@@ -285,15 +285,14 @@ public static class Utils
 					{
 						// The first filter to supply a key keeps its star index, matching the
 						// value merge.
-						if (!UsedStars.ContainsKey(kv.Key))
+						if (!mergedUsedStars.ContainsKey(kv.Key))
 						{
-							UsedStars[kv.Key] = kv.Value;
+							mergedUsedStars[kv.Key] = kv.Value;
 						}
 					}
 
 					return values;
 				}, configGetter, new Dictionary<T, U>()));
-		return values;
 	}
 
 	public static Dictionary<T, U> ReadEnumWithWorldLevelAndStarsFromConfig<T, U>(Character character,
@@ -480,10 +479,10 @@ public static class Utils
 
 	public static string GetEnumDescription(Enum value)
 	{
-		FieldInfo fi = value.GetType().GetField(value.ToString())!;
+		FieldInfo field = value.GetType().GetField(value.ToString())!;
 
 		// Uses the first Description attribute, otherwise the enum name.
-		if (fi.GetCustomAttributes(typeof(DescriptionAttribute), false) is DescriptionAttribute[] attributes &&
+		if (field.GetCustomAttributes(typeof(DescriptionAttribute), false) is DescriptionAttribute[] attributes &&
 			attributes.Any())
 		{
 			return attributes.First().Description;
