@@ -248,9 +248,7 @@ public partial class CreatureLevelControl : BaseUnityPlugin
 
         // Patching comes last, once every config entry above has been assigned, so no patched
         // method can run against an unassigned entry.
-        Assembly assembly = Assembly.GetExecutingAssembly();
-        Harmony harmony = new("org.bepinex.plugins.creaturelevelcontrol");
-        harmony.PatchAll(assembly);
+        new Harmony("org.bepinex.plugins.creaturelevelcontrol").PatchAll(Assembly.GetExecutingAssembly());
     }
 
     private void DistanceFromSpawnOnSettingChanged(object sender, EventArgs e)
