@@ -151,9 +151,9 @@ public abstract class ConfigFile
 
 	public void Parse(object configObj)
 	{
-		if (configObj is Dictionary<object, object> _obj)
+		if (configObj is Dictionary<object, object> rawDict)
 		{
-			Dictionary<string, object> obj = castDictToStringDict(_obj);
+			Dictionary<string, object> obj = castDictToStringDict(rawDict);
 			foreach (KeyValuePair<string, object> kv in obj)
 			{
 				if (kv.Key == "groups")
